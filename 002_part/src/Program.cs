@@ -71,12 +71,11 @@ class Program
         }
 
         Log("Удаление старых файлов...");
-        // These three paths are built from appFolder exactly as given, not made absolute. If
-        // appFolder is relative or holds "..", they will not equal the full paths in the loop, and
-        // the files are deleted.
-        string settingsFilePath = Path.Combine(appFolder, "settings.json").ToLower();
-        string updaterPath = Path.Combine(appFolder, "Updater.exe").ToLower();
-        string binFolderPath = Path.Combine(appFolder, "bin").ToLower();
+        // Built from the full folder path, so they compare equal to the full paths in the loop.
+        string appFolderPath = Path.GetFullPath(appFolder);
+        string settingsFilePath = Path.Combine(appFolderPath, "settings.json").ToLower();
+        string updaterPath = Path.Combine(appFolderPath, "Updater.exe").ToLower();
+        string binFolderPath = Path.Combine(appFolderPath, "bin").ToLower();
         foreach (var file in Directory.GetFiles(appFolder, "*", SearchOption.AllDirectories))
         {
             if (string.IsNullOrWhiteSpace(file))

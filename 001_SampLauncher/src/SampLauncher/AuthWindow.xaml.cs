@@ -1,5 +1,6 @@
 using Microsoft.Web.WebView2.Core;
 using Microsoft.Web.WebView2.Wpf;
+using SettingsLauncher;
 using System;
 using System.Linq;
 using System.Text.Json;
@@ -92,18 +93,20 @@ namespace SampLauncher
                     // Apply styles after page loads
                     if (args.IsSuccess)
                     {
-                        // Fill login fields
-                        await webView.ExecuteScriptAsync($@"
-                    {fixLayoutScript}
-                    document.getElementById('username').value = '12321';
-                    document.getElementById('password').value = '123213';
-                ");
+                        await webView.ExecuteScriptAsync(fixLayoutScript);
+
+                        // Fill login fields with the chosen nickname and its stored password
+                        string nickname = Settings.GetLastUsedNickname();
+                        var saved = Settings.GetNicknames().FirstOrDefault(n => n.Name == nickname);
+                        await FillLoginForm(nickname, saved?.GetPassword() ?? string.Empty);
 
                         // Additional layout adjustment with delay
                         await Task.Delay(500);
                         // A second pass 500 ms later restyles elements that page scripts insert
                         // after load, such as the reCAPTCHA iframe.
                         await webView.ExecuteScriptAsync(fixLayoutScript);
+                        await EnsureCaptchaVisible();
+                        await CheckCookies();
                     }
                 };
 

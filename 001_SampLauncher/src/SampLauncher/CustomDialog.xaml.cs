@@ -14,6 +14,14 @@ namespace SampLauncher
             set => DialogTextBlock.Text = value;
         }
         public string YesText { get => YesButton.Content.ToString(); set => YesButton.Content = value; }
+        /// <summary>
+        /// The Browse button stays hidden until this is set.
+        /// </summary>
+        public string BrowseText
+        {
+            get => BrowseButton.Content.ToString();
+            set { BrowseButton.Content = value; BrowseButton.Visibility = Visibility.Visible; }
+        }
         public string NoText { get => NoButton.Content.ToString(); set => NoButton.Content = value; }
         /// <summary>
         /// Starts as No, so closing with the ✕ button reports No.

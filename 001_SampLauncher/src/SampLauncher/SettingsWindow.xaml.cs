@@ -113,7 +113,7 @@ namespace SampLauncher
         private void SettingsWindow_Loaded(object sender, RoutedEventArgs e)
         {
             SampLauncher.Helpers.WindowBlurHelper.EnableBlur(this);
-            checkBoxGameFilesCheck.IsChecked = SettingsLauncher.Settings.CheckGameType != 0;
+            checkBoxGameFilesCheck.IsChecked = SettingsLauncher.Settings.CheckGameType == GameCheckType.Full;
 
 
             Dispatcher.InvokeAsync(() =>
@@ -142,7 +142,7 @@ namespace SampLauncher
         {
             if (sender is CheckBox checkBox)
             {
-                SettingsLauncher.Settings.SetCheckGameType(checkBox.IsChecked == true ? GameCheckType.FullCheck : GameCheckType.Standard);
+                SettingsLauncher.Settings.SetCheckGameType(checkBox.IsChecked == true ? GameCheckType.Full : GameCheckType.Partial);
             }
         }
         private async void ButtonCheckGameFiles_Click(object sender, RoutedEventArgs e)
@@ -170,7 +170,7 @@ namespace SampLauncher
             };
 
             confirmDialog.ShowDialog();
-            if (confirmDialog.Result != SampLauncher.CustomDialog.DialogResultOption.Yes)
+            if (confirmDialog.Result != SampLauncher.CustomDialog.DialogChoice.Yes)
                 return;
 
 
@@ -237,7 +237,7 @@ namespace SampLauncher
                 ShowWarningIcon = true
             };
             confirmDialog.ShowDialog();
-            if (confirmDialog.Result != SampLauncher.CustomDialog.DialogResultOption.Yes)
+            if (confirmDialog.Result != SampLauncher.CustomDialog.DialogChoice.Yes)
                 return;
 
             try

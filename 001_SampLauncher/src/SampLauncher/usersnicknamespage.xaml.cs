@@ -409,7 +409,7 @@ namespace SampLauncher
         {
             if (e.Key == Key.Escape)
             {
-
+                CloseWithAnimation();
             }
         }
 
@@ -444,8 +444,8 @@ namespace SampLauncher
                 };
                 passwordPanel.BeginAnimation(WidthProperty, expandPass);
 
-                // Searched inside the clicked button because the row template holds another Path
-                // with the same name under EditNicknameButton.
+                // Searched inside the clicked button, since every row of the list holds its own
+                // IconPath.
                 var iconPath = FindElementByName<Path>(button, "IconPath");
                 if (iconPath != null)
                 {
@@ -581,7 +581,7 @@ namespace SampLauncher
             var nicknameTextBlock = FindElementByName<TextBlock>(container, "NicknameTextBlock");
             var nicknameTextBox = FindElementByName<TextBox>(container, "NicknameEditBox");
             var editNicknameButton = FindElementByName<Button>(container, "EditNicknameButton");
-            var nicknameIconPath = FindElementByName<Path>(editNicknameButton, "IconPath");
+            var nicknameIconPath = FindElementByName<Path>(editNicknameButton, "EditIconPath");
             double targetWidth = 210;
             Action showNicknamePanel = () =>
             {
@@ -804,7 +804,7 @@ namespace SampLauncher
             var editNicknameButton = FindElementByName<Button>(container, "EditNicknameButton");
             if (editNicknameButton != null)
             {
-                var iconPath = FindElementByName<Path>(editNicknameButton, "IconPath");
+                var iconPath = FindElementByName<Path>(editNicknameButton, "EditIconPath");
                 if (iconPath != null)
                 {
                     iconPath.Fill = Brushes.White;
@@ -997,8 +997,8 @@ namespace SampLauncher
 
         /// <summary>
         /// Depth-first search that returns the first element of type T with a matching Name. The
-        /// item template has two Paths named "IconPath" (password and edit buttons), so callers
-        /// look for IconPath under a specific button, never under the whole container.
+        /// password button's Path is "IconPath" and the edit button's is "EditIconPath"; callers
+        /// look for them under their button.
         /// </summary>
         private T FindElementByName<T>(DependencyObject parent, string name) where T : FrameworkElement
         {
