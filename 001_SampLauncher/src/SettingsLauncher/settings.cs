@@ -278,6 +278,11 @@ namespace SettingsLauncher
                     {
                         LastSelectedServer = savedServer;
                     }
+                    // Адреса игровых серверов "ip:port"; пустые оставляют значения по умолчанию
+                    if (!string.IsNullOrWhiteSpace(config?.Api1))
+                        api1 = config.Api1;
+                    if (!string.IsNullOrWhiteSpace(config?.Api2))
+                        api2 = config.Api2;
                     if (config?.ActiveManifests != null)
                     {
                         // Distinct drops exact duplicates, so the case of the text still matters.
@@ -506,6 +511,8 @@ namespace SettingsLauncher
                 GameFolder = GameFolder,
                 CheckGameType = CheckGameType.ToString(),
                 LastSelectedServer = LastSelectedServer.ToString(),
+                Api1 = api1?.ToString(),
+                Api2 = api2?.ToString(),
                 Nicknames = _nicknames,
                 ActiveManifests = _activeManifests, // ← сохраняем активные манифесты
                 Mods = ModsList
@@ -533,6 +540,8 @@ namespace SettingsLauncher
             public string GameFolder { get; set; }
             public string CheckGameType { get; set; }
             public string LastSelectedServer { get; set; }
+            public string Api1 { get; set; }
+            public string Api2 { get; set; }
             public List<Nickname> Nicknames { get; set; }
             public List<SavedModState> Mods { get; set; }
             public List<string> ActiveManifests { get; set; } = new List<string>();
