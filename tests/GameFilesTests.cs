@@ -54,7 +54,8 @@ public sealed class DownloaderTests : IDisposable
     }
 
     /// <summary>
-    /// Serves the content at /file, honouring "Range: bytes=N-"; any other path is 404.
+    /// Serves the content at /file, honouring "Range: bytes=N-", and at /whole, ignoring Range;
+    /// any other path is 404.
     /// </summary>
     private async Task ServeAsync()
     {
@@ -65,7 +66,8 @@ public sealed class DownloaderTests : IDisposable
             catch (Exception) { return; }
 
             var response = context.Response;
-            if (context.Request.Url!.AbsolutePath != "/file")
+            string path = context.Request.Url!.AbsolutePath;
+            if (path != "/file" && path != "/whole")
             {
                 response.StatusCode = 404;
                 response.Close();
@@ -73,7 +75,7 @@ public sealed class DownloaderTests : IDisposable
             }
             _lastRange = context.Request.Headers["Range"];
             int from = 0;
-            if (_lastRange != null)
+            if (_lastRange != null && path == "/file")
             {
                 from = int.Parse(_lastRange.Substring("bytes=".Length).TrimEnd('-'));
                 response.StatusCode = 206;
@@ -106,6 +108,19 @@ public sealed class DownloaderTests : IDisposable
         var last = await reachedTotal.Task.WaitAsync(TimeSpan.FromSeconds(10));
         Assert.Equal(100, last.TotalPercentage);
         Assert.Equal("gta3.img", last.CurrentFile);
+    }
+
+    [Fact]
+    public async Task PartFile_FromAServerIgnoringRange_IsReplacedByTheWholeFile()
+    {
+        string path = Path.Combine(_folder, "gta_sa.exe");
+        File.WriteAllBytes(path, _content[..100_000]);
+
+        var downloader = new Downloader(_client, _baseUrl + "whole", path);
+        await downloader.DownloadAsync();
+
+        Assert.Equal(_content, File.ReadAllBytes(path));
+        Assert.Equal(_content.Length, downloader.TotalSize);
     }
 
     [Fact]

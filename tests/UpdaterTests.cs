@@ -6,7 +6,7 @@ using Xunit;
 
 /// <summary>
 /// Runs the built Updater as UpdateWindow starts it. The Updater lowercases paths, so every
-/// folder and file here is lowercase.
+/// folder and file here is lowercase or reached through a lowercase link.
 /// </summary>
 public sealed class UpdaterTests : IDisposable
 {
@@ -14,9 +14,11 @@ public sealed class UpdaterTests : IDisposable
 
     public UpdaterTests() => Directory.CreateDirectory(_root);
 
-    private static void RunUpdater(string updaterDll, string workingDirectory, params string[] args)
+    private static void RunUpdater(string updaterDll, string workingDirectory, string? culture, params string[] args)
     {
         var startInfo = new ProcessStartInfo("dotnet") { WorkingDirectory = workingDirectory };
+        if (culture != null)
+            startInfo.Environment["LC_ALL"] = culture;
         startInfo.ArgumentList.Add(updaterDll);
         foreach (string arg in args)
             startInfo.ArgumentList.Add(arg);
@@ -43,7 +45,7 @@ public sealed class UpdaterTests : IDisposable
             zip.CreateEntry("data/");
         }
 
-        RunUpdater(Path.Combine(AppContext.BaseDirectory, "Updater.dll"), _root, "app/update.zip", "app");
+        RunUpdater(Path.Combine(AppContext.BaseDirectory, "Updater.dll"), _root, null, "app/update.zip", "app");
 
         Assert.False(File.Exists(Path.Combine(app, "old.txt")));
         Assert.Equal("{\"kept\":true}", File.ReadAllText(Path.Combine(app, "settings.json")));
@@ -56,6 +58,25 @@ public sealed class UpdaterTests : IDisposable
     }
 
     [Fact]
+    public void Update_UnderTurkishCulture_KeepsSettingsInAFolderWithCapitalI()
+    {
+        // Windows finds a path in any case; a lowercase link to the folder stands in for that.
+        string app = Path.Combine(_root, "Item");
+        Directory.CreateDirectory(app);
+        Directory.CreateSymbolicLink(Path.Combine(_root, "item"), app);
+        File.WriteAllText(Path.Combine(app, "settings.json"), "{\"kept\":true}");
+        File.WriteAllText(Path.Combine(app, "old.txt"), "old");
+        using (var zip = ZipFile.Open(Path.Combine(app, "update.zip"), ZipArchiveMode.Create))
+            zip.CreateEntry("new.txt");
+
+        RunUpdater(Path.Combine(AppContext.BaseDirectory, "Updater.dll"), _root, "tr_TR.UTF-8", "Item/update.zip", "Item");
+
+        Assert.False(File.Exists(Path.Combine(app, "old.txt")));
+        Assert.True(File.Exists(Path.Combine(app, "new.txt")));
+        Assert.Equal("{\"kept\":true}", File.ReadAllText(Path.Combine(app, "settings.json")));
+    }
+
+    [Fact]
     public void TooFewArguments_OnlyLogsUsage()
     {
         string tool = Path.Combine(_root, "tool");
@@ -63,7 +84,7 @@ public sealed class UpdaterTests : IDisposable
         foreach (string file in new[] { "Updater.dll", "Updater.runtimeconfig.json" })
             File.Copy(Path.Combine(AppContext.BaseDirectory, file), Path.Combine(tool, file));
 
-        RunUpdater(Path.Combine(tool, "Updater.dll"), _root, "only-one.zip");
+        RunUpdater(Path.Combine(tool, "Updater.dll"), _root, null, "only-one.zip");
 
         string[] log = File.ReadAllLines(Path.Combine(tool, "updater.log"));
         Assert.Single(log);

@@ -71,11 +71,12 @@ class Program
         }
 
         Log("Удаление старых файлов...");
-        // Built from the full folder path, so they compare equal to the full paths in the loop.
+        // Built from the full folder path and lowercased as the loop lowercases, so they compare
+        // equal to the full paths there under any culture.
         string appFolderPath = Path.GetFullPath(appFolder);
-        string settingsFilePath = Path.Combine(appFolderPath, "settings.json").ToLower();
-        string updaterPath = Path.Combine(appFolderPath, "Updater.exe").ToLower();
-        string binFolderPath = Path.Combine(appFolderPath, "bin").ToLower();
+        string settingsFilePath = Path.Combine(appFolderPath, "settings.json").ToLowerInvariant();
+        string updaterPath = Path.Combine(appFolderPath, "Updater.exe").ToLowerInvariant();
+        string binFolderPath = Path.Combine(appFolderPath, "bin").ToLowerInvariant();
         foreach (var file in Directory.GetFiles(appFolder, "*", SearchOption.AllDirectories))
         {
             if (string.IsNullOrWhiteSpace(file))

@@ -44,8 +44,10 @@ namespace SampLauncher
 
                 // Every lookup is null-checked or uses optional chaining, so the script does
                 // nothing on pages without these elements. Inner double quotes are doubled because
-                // this is a verbatim C# string.
+                // this is a verbatim C# string. The braces keep its consts out of the page's global
+                // scope, so the script can run again on the same page.
                 string fixLayoutScript = @"
+            {
             // Удаляем навигационные элементы
             document.querySelector('nav.navbar')?.remove();
             document.querySelector('div.subnavbar')?.remove();
@@ -83,6 +85,7 @@ namespace SampLauncher
             if (recaptchaIframe) {
                 recaptchaIframe.style.margin = '0 auto';
                 recaptchaIframe.style.display = 'block';
+            }
             }
         ";
 
@@ -142,6 +145,7 @@ namespace SampLauncher
         private async Task ApplyMinimalViewStyles()
         {
             string script = @"
+        (() => {
         // Сохраняем только нужные элементы
         const form = document.querySelector('form[action=\""/auth/\""]');
         if (!form) return;
@@ -191,6 +195,7 @@ namespace SampLauncher
             loginBtn.style.padding = '10px 20px';
             loginBtn.style.marginTop = '20px';
         }
+        })();
     ";
 
             // Применяем с повторными попытками
@@ -200,9 +205,11 @@ namespace SampLauncher
                 // are found.
                 await webView.ExecuteScriptAsync(script);
                 var checkResult = await webView.ExecuteScriptAsync(@"
+            {
             const hasCaptcha = document.querySelector('.g-recaptcha') !== null;
             const hasButton = document.querySelector('.login-action') !== null;
             hasCaptcha && hasButton;
+            }
         ");
 
                 // ExecuteScriptAsync returns the result as JSON, so a true boolean arrives as the
@@ -228,11 +235,13 @@ namespace SampLauncher
         private async Task EnsureCaptchaVisible()
         {
             string checkScript = @"
+        (() => {
         const recaptcha = document.querySelector('.g-recaptcha');
         if (recaptcha) {
             return recaptcha.offsetParent !== null;
         }
         return false;
+        })();
     ";
 
             // Only the JSON text "false" triggers the restyle; null or any other result leaves the

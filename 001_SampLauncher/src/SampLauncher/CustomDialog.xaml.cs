@@ -6,7 +6,14 @@ namespace SampLauncher
 {
     public partial class CustomDialog : Window
     {
-        public bool ShowWarningIcon = false;
+        /// <summary>
+        /// The warning icon stays hidden until this is set to true.
+        /// </summary>
+        public bool ShowWarningIcon
+        {
+            get => WarningIcon.Visibility == Visibility.Visible;
+            set => WarningIcon.Visibility = value ? Visibility.Visible : Visibility.Collapsed;
+        }
         public enum DialogChoice { Yes, Browse, No }
         public string DialogText
         {

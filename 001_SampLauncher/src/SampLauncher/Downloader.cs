@@ -1,5 +1,6 @@
 using System;
 using System.IO;
+using System.Net;
 using System.Net.Http;
 using System.Net.Http.Headers;
 using System.Threading;
@@ -67,11 +68,23 @@ namespace SampLauncher
                     // end.
                     request.Headers.Range = new RangeHeaderValue(existingBytes, null);
                 }
-                var response = await _client.SendAsync(request, HttpCompletionOption.ResponseHeadersRead, _cancellationTokenSource.Token)
+                using var response = await _client.SendAsync(request, HttpCompletionOption.ResponseHeadersRead, _cancellationTokenSource.Token)
                     .ConfigureAwait(false);
-                // A non-success status throws here and reaches the caller wrapped in
+                // A file already whole gets 416 with "Content-Range: bytes */N" for its own
+                // length N: nothing is left to fetch.
+                if (response.StatusCode == HttpStatusCode.RequestedRangeNotSatisfiable && response.Content.Headers.ContentRange?.Length == existingBytes)
+                {
+                    _totalSize = existingBytes;
+                    _isFinished = true;
+                    return;
+                }
+                // Any other non-success status throws here and reaches the caller wrapped in
                 // DownloadException.
                 response.EnsureSuccessStatusCode();
+                // A server that ignores Range answers 200 with the whole file, which then
+                // replaces the part on disk instead of being appended to it.
+                if (response.StatusCode != HttpStatusCode.PartialContent)
+                    existingBytes = _bytesDownloaded = 0;
 
                 // Получаем общий размер файла (если сервер отдает Content-Length)
                 _totalSize = response.Content.Headers.ContentLength.HasValue
@@ -80,10 +93,10 @@ namespace SampLauncher
                 // With a Range request, Content-Length covers only the remainder. That is why the
                 // total adds existingBytes: for example, 40 MB on disk plus 60 MB remaining gives
                 // 100 MB.
-                var networkStream = await response.Content.ReadAsStreamAsync().ConfigureAwait(false);
+                using var networkStream = await response.Content.ReadAsStreamAsync().ConfigureAwait(false);
                 using (var fileStream = new FileStream(
                     _destinationPath,
-                    FileMode.Append, // Добавляем к существующему файлу
+                    existingBytes > 0 ? FileMode.Append : FileMode.Create, // Дописываем к уже загруженной части или пишем заново
                     FileAccess.Write,
                     FileShare.None,
                     65536, // Увеличенный буфер

@@ -381,6 +381,7 @@ namespace SampLauncher
                         {
                             nick.ImagePath = "pack://application:,,,/Images/Profiles/defaultProfile.png";
                         }
+                        resourceStream?.Stream.Dispose();
                     }
                     catch
                     {

@@ -231,8 +231,9 @@ namespace SettingsLauncher
 
         /// <summary>
         /// Static field initializers, including _activeManifests further down, run before this
-        /// body, so Save never sees it null. Defaults are assigned first; any exception while
-        /// reading the config is swallowed, and the fields not yet loaded keep those defaults.
+        /// body, so Save never sees it null. Defaults are assigned first; on any exception while
+        /// reading the config the file is copied to settings.json.bak, and the fields not yet
+        /// loaded keep those defaults.
         /// </summary>
         static Settings()
         {
@@ -307,7 +308,12 @@ namespace SettingsLauncher
                         }
                     }
                 }
-                catch (Exception) { }
+                catch (Exception)
+                {
+                    // The unreadable file is kept as settings.json.bak before the next Save
+                    // replaces it.
+                    try { File.Copy(configPath, configPath + ".bak", true); } catch (Exception) { }
+                }
             }
             else
             {
