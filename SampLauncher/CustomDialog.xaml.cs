@@ -48,10 +48,10 @@ namespace SampLauncher
             ShowInTaskbar = false;
 
             WindowStartupLocation = WindowStartupLocation.CenterScreen;
-            Loaded += SettingsWindow_Loaded;
+            Loaded += CustomDialog_Loaded;
         }
 
-        private void SettingsWindow_Loaded(object sender, RoutedEventArgs e)
+        private void CustomDialog_Loaded(object sender, RoutedEventArgs e)
         {
             Activate();
             Focus();

@@ -15,9 +15,9 @@ namespace SampLauncher
         public MobileInfoWindow()
         {
             InitializeComponent();
-            Loaded += SettingsWindow_Loaded;
+            Loaded += MobileInfoWindow_Loaded;
         }
-        private void SettingsWindow_Loaded(object sender, RoutedEventArgs e)
+        private void MobileInfoWindow_Loaded(object sender, RoutedEventArgs e)
         {
             // Blur is applied on Loaded because it needs the window's native handle.
             WindowBlurHelper.EnableBlur(this);

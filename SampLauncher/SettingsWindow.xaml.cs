@@ -138,7 +138,7 @@ namespace SampLauncher
             WindowState = WindowState.Minimized;
         }
 
-        private void checkBoxGameFilesCheck_IsEnabledChanged(object sender, RoutedEventArgs e)
+        private void checkBoxGameFilesCheck_Click(object sender, RoutedEventArgs e)
         {
             if (sender is CheckBox checkBox)
             {

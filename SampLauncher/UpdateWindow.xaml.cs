@@ -12,14 +12,14 @@ namespace SampLauncher
     {
         private readonly string _downloadUrl;
         private readonly string _zipPath;
-        private readonly string _exePath;
+        private readonly string _appFolder;
 
-        public UpdateWindow(string downloadUrl, string zipPath, string exePath)
+        public UpdateWindow(string downloadUrl, string zipPath, string appFolder)
         {
             InitializeComponent();
             _downloadUrl = downloadUrl;
             _zipPath = zipPath;
-            _exePath = exePath;
+            _appFolder = appFolder;
             this.Loaded += (_, __) => StartDownloadAsync();
         }
 
@@ -30,12 +30,12 @@ namespace SampLauncher
                 await DownloadFileWithRetriesAsync(_downloadUrl, _zipPath);
 
                 string zipFullPath = _zipPath.Trim('\"');
-                string extractFullPath = _exePath.Trim('\"');
+                string extractFullPath = _appFolder.Trim('\"');
 
-                string tempUpdaterPath = Path.Combine(extractFullPath, "Updater.exe");
-                if (File.Exists(tempUpdaterPath))
+                string updaterPath = Path.Combine(extractFullPath, "Updater.exe");
+                if (File.Exists(updaterPath))
                 {
-                    File.Delete(tempUpdaterPath);
+                    File.Delete(updaterPath);
                 }
 
                 using (ZipArchive archive = ZipFile.OpenRead(zipFullPath))
@@ -43,7 +43,7 @@ namespace SampLauncher
                     var updaterEntry = archive.GetEntry("Updater.exe");
                     if (updaterEntry != null)
                     {
-                        updaterEntry.ExtractToFile(tempUpdaterPath, true);
+                        updaterEntry.ExtractToFile(updaterPath, true);
                     }
                     else
                     {
@@ -53,7 +53,7 @@ namespace SampLauncher
 
                 var startInfo = new ProcessStartInfo
                 {
-                    FileName = tempUpdaterPath,
+                    FileName = updaterPath,
                     Arguments = $"\"{zipFullPath}\" \"{extractFullPath}\"",
                     UseShellExecute = true
                 };

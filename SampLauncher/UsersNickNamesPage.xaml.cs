@@ -200,15 +200,15 @@ namespace SampLauncher
         {
             var editNickPanel = FindElementByName<Grid>(container, "MainPanelEditNickName");
             var editPassPanel = FindElementByName<Grid>(container, "MainPanelEditPassword");
-            var settingsPanel = FindElementByName<Grid>(container, "DeleteButtonPanel");
+            var deletePanel = FindElementByName<Grid>(container, "DeleteButtonPanel");
 
-            if (editNickPanel == null || editPassPanel == null || settingsPanel == null) return;
+            if (editNickPanel == null || editPassPanel == null || deletePanel == null) return;
 
             var animations = new[]
             {
         AnimateOutPanel(editNickPanel),
         AnimateOutPanel(editPassPanel),
-        AnimateOutPanel(settingsPanel)
+        AnimateOutPanel(deletePanel)
     };
 
             await Task.WhenAll(animations);
@@ -218,15 +218,15 @@ namespace SampLauncher
         {
             var editNickPanel = FindElementByName<Grid>(container, "MainPanelEditNickName");
             var editPassPanel = FindElementByName<Grid>(container, "MainPanelEditPassword");
-            var settingsPanel = FindElementByName<Grid>(container, "DeleteButtonPanel");
+            var deletePanel = FindElementByName<Grid>(container, "DeleteButtonPanel");
 
-            if (editNickPanel == null || editPassPanel == null || settingsPanel == null) return;
+            if (editNickPanel == null || editPassPanel == null || deletePanel == null) return;
 
             var animations = new[]
             {
         AnimateInPanel(editNickPanel),
         AnimateInPanel(editPassPanel),
-        AnimateInPanel(settingsPanel)
+        AnimateInPanel(deletePanel)
     };
 
             await Task.WhenAll(animations);
@@ -273,22 +273,22 @@ namespace SampLauncher
             Storyboard.SetTarget(heightOut, PageWrapper);
             Storyboard.SetTargetProperty(heightOut, new PropertyPath("Height"));
 
-            var textFadeIn = new DoubleAnimation
+            var buttonFadeIn = new DoubleAnimation
             {
                 From = 0,
                 To = 1,
                 Duration = TimeSpan.FromMilliseconds(300),
                 BeginTime = TimeSpan.FromMilliseconds(800),
             };
-            Storyboard.SetTarget(textFadeIn, YesButton);
-            Storyboard.SetTargetProperty(textFadeIn, new PropertyPath("Opacity"));
-            textFadeIn.EasingFunction = new QuadraticEase { EasingMode = EasingMode.EaseIn };
+            Storyboard.SetTarget(buttonFadeIn, CloseButton);
+            Storyboard.SetTargetProperty(buttonFadeIn, new PropertyPath("Opacity"));
+            buttonFadeIn.EasingFunction = new QuadraticEase { EasingMode = EasingMode.EaseIn };
 
             var animationPageAppear = new Storyboard();
             animationPageAppear.Children.Add(heightIn);
             animationPageAppear.Children.Add(marginIn);
             animationPageAppear.Children.Add(heightOut);
-            animationPageAppear.Children.Add(textFadeIn);
+            animationPageAppear.Children.Add(buttonFadeIn);
             animationPageAppear.Begin();
         }
 
@@ -299,16 +299,16 @@ namespace SampLauncher
         /// </summary>
         public void CloseWithAnimation()
         {
-            var textFadeOut = new DoubleAnimation
+            var buttonFadeOut = new DoubleAnimation
             {
                 From = 1,
                 To = 0,
                 Duration = TimeSpan.FromMilliseconds(200),
                 BeginTime = TimeSpan.FromMilliseconds(0)
             };
-            Storyboard.SetTarget(textFadeOut, YesButton);
-            Storyboard.SetTargetProperty(textFadeOut, new PropertyPath("Opacity"));
-            textFadeOut.EasingFunction = new QuadraticEase { EasingMode = EasingMode.EaseOut };
+            Storyboard.SetTarget(buttonFadeOut, CloseButton);
+            Storyboard.SetTargetProperty(buttonFadeOut, new PropertyPath("Opacity"));
+            buttonFadeOut.EasingFunction = new QuadraticEase { EasingMode = EasingMode.EaseOut };
 
             var heightOut = new DoubleAnimation
             {
@@ -344,7 +344,7 @@ namespace SampLauncher
             Storyboard.SetTargetProperty(heightIn, new PropertyPath("Height"));
 
             var animationPageClose = new Storyboard();
-            animationPageClose.Children.Add(textFadeOut);
+            animationPageClose.Children.Add(buttonFadeOut);
             animationPageClose.Children.Add(heightOut);
             animationPageClose.Children.Add(marginIn);
             animationPageClose.Children.Add(heightIn);

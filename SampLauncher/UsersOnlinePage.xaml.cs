@@ -137,7 +137,7 @@ namespace SampLauncher
             };
             // Only the close button fades; the title and list show as soon as there is height for
             // them.
-            Storyboard.SetTarget(opacityAnimation, YesButton);
+            Storyboard.SetTarget(opacityAnimation, CloseButton);
             Storyboard.SetTargetProperty(opacityAnimation, new PropertyPath("Opacity"));
             storyboard.Children.Add(opacityAnimation);
 
@@ -166,7 +166,7 @@ namespace SampLauncher
                 BeginTime = TimeSpan.FromMilliseconds(0),
                 EasingFunction = new QuadraticEase { EasingMode = EasingMode.EaseOut }
             };
-            Storyboard.SetTarget(opacityAnimation, YesButton);
+            Storyboard.SetTarget(opacityAnimation, CloseButton);
             Storyboard.SetTargetProperty(opacityAnimation, new PropertyPath("Opacity"));
             storyboard.Children.Add(opacityAnimation);
 
