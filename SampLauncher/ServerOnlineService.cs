@@ -114,9 +114,7 @@ namespace SampLauncher
 
                     var query = new SampQueryApi.SampQuery(host, port);
 
-                    var names = query.GetServerPlayers();
-
-                    return names;
+                    return query.GetServerPlayers();
                 }
                 catch
                 {

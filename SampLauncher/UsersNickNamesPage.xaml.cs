@@ -36,7 +36,6 @@ namespace SampLauncher
         private Frame _parentFrame;
         private Button _nickButton;
         public ObservableCollection<Nickname> _nicknames { get; }
-        private Nickname _editingNickname;
 
         // Данные путей для изменения вида кнопки на странице 
         private readonly string OriginalPathData = "M3373.6 1007.73c-136.92,0 -248.28,111.67 -248.28,249.13l0 242.62 497.06 0 0 -242.62c0,-137.46 -111.82,-249.13 -248.78,-249.13zm689.82 -1182.04l-5891.78 0c-527.31,0 -959.38,432.42 -959.38,959.69l0 1691.73c0,528.12 432.07,959.69 959.38,959.69l5891.78 0c527.31,0 959.38,-431.57 959.38,-959.69l0 -1691.73c0,-527.27 -432.07,-959.69 -959.38,-959.69zm-4763.92 2067.62l230.19 250.62 -398.7 299.12 -163.51 -299.12c-24.09,-42.71 -61.81,-126.48 -114.83,-250.62 -57.99,136.45 -96.55,219.53 -115.67,250.62l-165.86 299.12 -409.79 -299.12 247.78 -250.62c69.81,-68.96 137.42,-128.11 204.26,-176.64 -68.15,-6.15 -157.73,-18.78 -268.22,-39.55l-343.17 -55.84 159.19 -467.32 307.78 139.95c32.4,14.63 112.98,60.65 241.28,136.92 -27.4,-124.14 -45.03,-216.38 -52.99,-276.87l-43.72 -334.52 488.72 0 -39.52 334.52c-8.66,81.43 -27.59,173.67 -55.68,276.87 56.33,-28.24 93.55,-47.02 111.17,-57.33 61.84,-34.41 109.52,-58.15 141.58,-73.46l307.96 -146.08 152.54 467.32 -340.52 71.11c-62.3,11.97 -154.7,19.78 -277.49,24.28 83.23,65.15 148.38,123.64 197.22,176.64l0 0zm2256.24 0l230.5 250.62 -398.67 298.93 -163.35 -298.93c-24.09,-42.71 -61.81,-126.48 -114.67,-250.62 -58.15,136.45 -96.37,219.53 -115.49,250.62l-166.16 298.93 -409.64 -298.93 247.75 -250.62c69.8,-68.96 137.26,-128.11 204.26,-176.64 -67.81,-6.15 -157.7,-18.78 -268.22,-39.55l-343.33 -55.84 159.35 -467.32 307.96 139.95c32.06,14.63 112.99,60.65 241.13,136.92 -28.09,-124.14 -45.71,-216.38 -53.18,-276.87l-43.87 -334.17 488.87 0 -39.71 334.17c-8.97,81.43 -27.59,173.67 -55.34,276.87 56.03,-28.24 93.24,-47.02 111.02,-57.33 61.49,-34.41 109.33,-58.15 141.58,-73.46l308.11 -146.08 152.7 467.32 -340.83 71.11c-62.3,11.97 -154.39,19.78 -277.34,24.28 82.58,65.15 147.89,123.64 196.57,176.64l0 0zm2528.12 423.44c0,102.86 -84.24,186.95 -186.95,186.95l-1046.11 0c-102.87,0 -186.95,-84.09 -186.95,-186.95l0 -630.51c0,-102.86 84.08,-186.95 186.95,-186.95l25.27 0 0 -242.62c0,-274.69 223.16,-498.22 497.53,-498.22 274.53,0 497.88,223.38 497.88,498.22l0 242.62 25.28 0c102.52,0 186.94,84.09 186.94,186.98l0 630.48 0.16 0z";
@@ -69,7 +68,7 @@ namespace SampLauncher
         {
             if (sender is Button button)
             {
-                var container = FindAncestor<ListViewItem>(button) as ListViewItem;
+                var container = FindAncestor<ListViewItem>(button);
                 var nickname = container?.DataContext as Nickname;
             }
         }
@@ -113,14 +112,6 @@ namespace SampLauncher
                 EasingFunction = new CubicEase { EasingMode = EasingMode.EaseOut }
             };
             confirmPanel.BeginAnimation(WidthProperty, expandX);
-
-            var expandY = new DoubleAnimation
-            {
-                From = 0,
-                To = 30,
-                Duration = TimeSpan.FromMilliseconds(250),
-                EasingFunction = new CubicEase { EasingMode = EasingMode.EaseOut }
-            };
         }
 
         private async void SettingsDone_Click(object sender, RoutedEventArgs e)
@@ -162,19 +153,6 @@ namespace SampLauncher
                 tcs.SetResult(true);
             };
             confirmPanel.BeginAnimation(WidthProperty, collapseX);
-
-
-            var collapseY = new DoubleAnimation
-            {
-                From = 30,
-                To = 0,
-                Duration = TimeSpan.FromMilliseconds(250),
-                EasingFunction = new CubicEase { EasingMode = EasingMode.EaseIn }
-            };
-            collapseY.Completed += (_, _) =>
-            {
-                serverPanel.Visibility = Visibility.Collapsed;
-            };
 
             await tcs.Task;
 
@@ -554,15 +532,10 @@ namespace SampLauncher
             var iconPath = FindElementByName<Path>(passwordButton, "IconPath");
             if (iconPath == null) return;
 
-
-            if (iconPath != null)
-            {
-                // Same reason as in SetPassword_Click: clearing the local Fill lets the style
-                // triggers pick the colour from the updated HasPassword and EnableAutoPass.
-                iconPath.ClearValue(Path.FillProperty);
-                iconPath.Data = Geometry.Parse(OriginalPathData);
-            }
-
+            // Same reason as in SetPassword_Click: clearing the local Fill lets the style
+            // triggers pick the colour from the updated HasPassword and EnableAutoPass.
+            iconPath.ClearValue(Path.FillProperty);
+            iconPath.Data = Geometry.Parse(OriginalPathData);
         }
 
         private void EditNickname_Click(object sender, RoutedEventArgs e)
@@ -834,12 +807,6 @@ namespace SampLauncher
         }
         private void AnimateNicknameButtonText(string newNick)
         {
-            // Создаём Storyboard для надёжности (необязательно в данном случае)
-            var storyboard = new Storyboard();
-
-            // Для анимации через таймер, сохраняем текст
-            string fullText = newNick;
-
             // Создаём TextBlock с нужными параметрами и устанавливаем в кнопку
             var tb = new TextBlock
             {
@@ -865,9 +832,9 @@ namespace SampLauncher
                 // "abc", ticks show "", "a", "ab", "abc" (index 0..3), and the fifth tick stops
                 // the timer. At 30 ms per tick that is about 150 ms in total. An empty name shows
                 // "" once and then stops.
-                if (index <= fullText.Length)
+                if (index <= newNick.Length)
                 {
-                    tb.Text = fullText.Substring(0, index);
+                    tb.Text = newNick.Substring(0, index);
                     index++;
                 }
                 else

@@ -23,7 +23,7 @@ namespace SettingsLauncher
         private string _name;
         private bool _lastUsed;
         private string _encryptedPassword;
-        private string _selectedServer; // Новое поле
+        private string _selectedServer;
         private string _passwordSalt; // Храним соль
         private bool _enableAutoPass;
         private string _imagePath;

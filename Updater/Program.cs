@@ -153,8 +153,6 @@ class Program
                             Directory.CreateDirectory(destDirectory);
                         }
 
-                        entry.ExtractToFile(destinationPath, true);
-
                         entry.ExtractToFile(destinationPath, overwrite: true);
                     }
 
